@@ -1,4 +1,7 @@
+using System.IO;
 using System.Runtime.InteropServices;
+using System.Windows.Forms;
+using Xunit;
 
 namespace QUANOFEN.Tests
 {
@@ -15,6 +18,15 @@ namespace QUANOFEN.Tests
         static ProgramFolder()
         {
             mono_runtime_set_main_args(1, new[] { typeof(Config).Assembly.Location });
+        }
+
+        /// <summary>The shipped Config.xml with one of its configurations chosen.</summary>
+        protected static Config Configured(string version)
+        {
+            Config cfg = new Config();
+            Assert.True(cfg.LoadXML(Path.Combine(Application.StartupPath, "Config.xml")));
+            Assert.True(cfg.SetConfiguration(version, "Standard"));
+            return cfg;
         }
     }
 }
