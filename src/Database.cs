@@ -402,18 +402,17 @@ namespace QUANOFEN
             }
             else
             {
-                // Same side of 5.401: the raw location bits are copied unchanged, read as 2 bytes.
-                // GetPartValue returns false and copies nothing when the part is not 16 bits wide,
-                // so the new entry keeps zeros.
-                bytes = new byte[2];
+                // Same side of 5.401: the raw location bits are copied unchanged, read at the old
+                // part's width (8 bits up to 5.401, 16 bits after it).
+                bytes = new byte[(oldCfg.GetPart(TIME_CLOCK, COUNTRY).Size + 7) / 8];
                 entries[TIME_CLOCK].GetPartValue(COUNTRY, 0, ref bytes);
                 newEntries[TIME_CLOCK].UpdatePartValue(COUNTRY, 0, bytes);
 
-                bytes = new byte[2];
+                bytes = new byte[(oldCfg.GetPart(TIME_CLOCK, STATE).Size + 7) / 8];
                 entries[TIME_CLOCK].GetPartValue(STATE, 0, ref bytes);
                 newEntries[TIME_CLOCK].UpdatePartValue(STATE, 0, bytes);
 
-                bytes = new byte[2];
+                bytes = new byte[(oldCfg.GetPart(TIME_CLOCK, CITY).Size + 7) / 8];
                 entries[TIME_CLOCK].GetPartValue(CITY, 0, ref bytes);
                 newEntries[TIME_CLOCK].UpdatePartValue(CITY, 0, bytes);
             }
