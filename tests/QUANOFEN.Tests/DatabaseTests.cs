@@ -20,14 +20,14 @@ namespace QUANOFEN.Tests
             return db;
         }
 
-        static void SetLocation(Database db, Config cfg, string country, string state, string city)
+        internal static void SetLocation(Database db, Config cfg, string country, string state, string city)
         {
             db.UpdatePart("TimeClockLocation", "Country", 0, cfg.GetValueFromName("TimeClockLocation", "Country", country));
             db.UpdatePart("TimeClockLocation", "State", 0, cfg.GetValueFromName("TimeClockLocation", "State", state));
             db.UpdatePart("TimeClockLocation", "City", 0, cfg.GetValueFromName("TimeClockLocation", "City", city));
         }
 
-        static string Location(Database db, Config cfg)
+        internal static string Location(Database db, Config cfg)
         {
             return Read(db, cfg, "TimeClockLocation", "Country", 0) + "/" + Read(db, cfg, "TimeClockLocation", "State", 0) + "/" + Read(db, cfg, "TimeClockLocation", "City", 0);
         }

@@ -27,9 +27,7 @@ namespace QUANOFEN.Tests
             Config v550 = Configured("V5.50");
             Database db = new Database();
             db.InitializeDatabase(v540);
-            db.UpdatePart("TimeClockLocation", "Country", 0, v540.GetValueFromName("TimeClockLocation", "Country", "GERMANY"));
-            db.UpdatePart("TimeClockLocation", "State", 0, v540.GetValueFromName("TimeClockLocation", "State", "BAVARIA"));
-            db.UpdatePart("TimeClockLocation", "City", 0, v540.GetValueFromName("TimeClockLocation", "City", "MUNICH"));
+            DatabaseTests.SetLocation(db, v540, "GERMANY", "BAVARIA", "MUNICH");
             string file = Path.GetTempFileName();
             db.SaveFile(file, v540);
 
@@ -46,9 +44,7 @@ namespace QUANOFEN.Tests
             Database converted = new Database();
             converted.InitializeDatabase(v550);
             Assert.True(converted.LoadFile(file));
-            byte[] city = new byte[2];
-            converted.GetPartValue("TimeClockLocation", "City", 0, ref city);
-            Assert.Equal("Munich", v550.GetNameFromValue("TimeClockLocation", "City", city));
+            Assert.Equal("Germany/Bavaria/Munich", DatabaseTests.Location(converted, v550));
             File.Delete(file);
         }
     }
