@@ -80,7 +80,8 @@ namespace QUANOFEN
             if (time.Hour > event2.time.Hour) return mul * 1;
             if (time.Hour < event2.time.Hour) return mul * -1;
             if (time.Minute > event2.time.Minute) return mul * 1;
-            return mul * -1;
+            if (time.Minute < event2.time.Minute) return mul * -1;
+            return 0;
         }
     
         public bool Enabled

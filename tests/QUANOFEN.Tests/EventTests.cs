@@ -35,6 +35,8 @@ namespace QUANOFEN.Tests
             events.Sort();
 
             Assert.Equal(new[] { morning, evening, earlier, early, sunset, disabled }, events);
+            Assert.Equal(0, morning.CompareTo(At("Time of Day", 6, 30)));
+            Assert.Equal(0, early.CompareTo(early));
         }
     }
 }
