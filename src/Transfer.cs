@@ -83,6 +83,9 @@ namespace QUANOFEN
 
             //Show the progress bar.
             progressBar.Maximum = totalBytes;
+            // The buttons stay disabled while the transfer runs, so that no other transfer starts
+            // inside it.
+            btnRead.Enabled = btnWrite.Enabled = false;
             // If nothing is selected, Maximum and Value are both 0, the loops do nothing, and the
             // callback still runs with the unchanged database.
             progressBar.Value = 0;
@@ -111,6 +114,7 @@ namespace QUANOFEN
                         {
                             MessageBox.Show("Error reading from device. Could not read " + i.Key + "(" + j.ToString() + ")");
                             Log.WriteToLog(this.GetType().ToString(), "Error: Could not read " + i.Key + "(" + j.ToString() + ")" + Environment.NewLine);
+                            btnRead.Enabled = btnWrite.Enabled = true;
                             return;
                         }
 
@@ -123,8 +127,7 @@ namespace QUANOFEN
                         //Update the progress bar with the number of bytes we just read
                         progressBar.Value += i.Value.Size;
                         // This lets the progress bar repaint during the blocking USB calls. It
-                        // also processes other input, so the buttons can be clicked again while a
-                        // transfer is running.
+                        // also processes other input, which is why the buttons are disabled.
                         Application.DoEvents();
                     }
 
@@ -135,6 +138,7 @@ namespace QUANOFEN
 
             //Update the GUI
             readCallback(db);
+            btnRead.Enabled = btnWrite.Enabled = true;
 
             // This closes the dialog only after a full successful read. Every failure path returns
             // before this line.
@@ -168,6 +172,7 @@ namespace QUANOFEN
 
             //Show the progress bar
             progressBar.Maximum = totalBytes;
+            btnRead.Enabled = btnWrite.Enabled = false;
             // The progress bar is reset so that a second transfer in the same dialog starts from
             // zero.
             progressBar.Value = 0;
@@ -186,14 +191,21 @@ namespace QUANOFEN
             foreach (KeyValuePair<string, Item> i in items)
             {
                 // Database data is fetched for every item, even unselected ones, before the
-                // selection check. A lookup failure is only logged and that item is skipped, even
-                // if the user selected it.
+                // selection check. A lookup failure is logged and an unselected item is skipped;
+                // a selected one fails the write as a device error does.
                 byte[,] data = new byte[i.Value.Occurances, i.Value.Size];
                 
                 //Read the data from the database
                 if (db.GetDataFromEntry(i.Key, ref data) == false)
                 {
                     Log.WriteToLog(this.GetType().ToString(), "Error: Could not read database for " + i.Key);
+                    if (itemsToTransfer.Contains(i.Key) && i.Value.Uploadable == true)
+                    {
+                        MessageBox.Show("Error Writing to device. Could not read database for " + i.Key);
+                        writeCallback();
+                        btnRead.Enabled = btnWrite.Enabled = true;
+                        return;
+                    }
                     continue;
                 }
 
@@ -219,6 +231,7 @@ namespace QUANOFEN
                             // because earlier occurrences may already be on the device. The dialog
                             // is left open.
                             writeCallback();
+                            btnRead.Enabled = btnWrite.Enabled = true;
                             return;
                         }
 
@@ -231,6 +244,7 @@ namespace QUANOFEN
 
             //Update the GUI
             writeCallback();            
+            btnRead.Enabled = btnWrite.Enabled = true;
 
             // Success path only. Every occurrence of every selected item was written.
             Close();

@@ -57,7 +57,13 @@ namespace QUANOFEN.Tests
             onUnit[384] = 2;
             File.WriteAllBytes(memory, onUnit);
             Database received = null;
-            Transfer dialog = new Transfer(db, new Device(), cfg, delegate(Database newDb) { received = newDb; }, delegate() { });
+            int written = 0;
+            Transfer dialog = null;
+            dialog = new Transfer(db, new Device(), cfg, delegate(Database newDb)
+            {
+                received = newDb;
+                Control<Button>(dialog, "btnWrite").PerformClick();
+            }, delegate() { written++; });
             Control<CheckBox>(dialog, "chkSensors").Checked = false;
 
             Click(dialog, "btnRead");
@@ -66,6 +72,7 @@ namespace QUANOFEN.Tests
             byte[] country = new byte[1];
             byte[] zones = new byte[1];
             Assert.Same(db, received);
+            Assert.Equal(0, written);
             Assert.True(dialog.IsDisposed);
             Assert.True(received.GetPartValue("BackLight", "Level", 0, ref level));
             Assert.Equal(33, level[0]);
