@@ -130,7 +130,7 @@ namespace QUANOFEN
 
         public bool LoadXML(string filename)
         {
-            XmlReader reader;
+            XmlReader reader = null;
             XmlReaderSettings readerSettings;
             
             try
@@ -153,6 +153,13 @@ namespace QUANOFEN
             {
                 Log.WriteToLog("Config", "Error: Issues loading XML doc: " + e.Message);
                 return false;
+            }
+            finally
+            {
+                if (reader != null)
+                {
+                    reader.Close();
+                }
             }
 
             return true;
@@ -367,6 +374,14 @@ namespace QUANOFEN
             return this.cfgDeviceType;
         }
 
+
+        /// <summary>
+        /// From 5.50 and up, the location, time zone and position fields hold their bytes big endian.
+        /// </summary>
+        public bool IsBigEndian(string partName)
+        {
+            return (((cfgVersion[1] == '5') && (cfgVersion[3] >= '5')) || (cfgVersion[1] > '5')) && ((partName == "Country") || (partName == "State") || (partName == "City") || (partName == "TimeZone") || (partName == "Latitude") || (partName == "Longitude"));
+        }
 
         public bool CheckConfiguration(string version, string devType)
         {
@@ -669,6 +684,13 @@ namespace QUANOFEN
             if (data.Length != ((part.Size + 7) / 8))
             {
                 return false;
+            }
+
+            // A big-endian field is read below from a reversed copy, so the caller's array is left
+            // unchanged.
+            if (IsBigEndian(partName))
+            {
+                data = data.Reverse().ToArray();
             }
 
             if ((itemName == "TimeClockEvents") && (partName == "MinutesFromMidnight"))

@@ -103,6 +103,9 @@ namespace QUANOFEN.Tests
             Assert.True(cfg.CheckValue("TimeClockEvents", "MinutesFromMidnight", 0, new byte[] { 0x05, 0x9F }));
             Assert.True(cfg.CheckValue("TimeClockEvents", "MinutesFromMidnight", 0, new byte[] { 0xF5, 0x9F }));
             Assert.False(cfg.CheckValue("TimeClockEvents", "MinutesFromMidnight", 0, new byte[] { 0x05, 0xA0 }));
+
+            cfg.SetConfiguration("V5.50", "Standard");
+            Assert.True(cfg.CheckValue("TimeClockLocation", "City", 0, new byte[] { 0x11, 0x32 }));
         }
     }
 }
