@@ -210,10 +210,9 @@ namespace QUANOFEN
             Dictionary<String, Item> items = newCfg.GetAllItems();
             Dictionary<String, Entry> newEntries = new Dictionary<string, Entry>();
             // Versions are read by dropping the first character and parsing the rest as a float,
-            // for example "V5.5" gives 5.5. float.Parse uses the current culture, so a decimal
-            // comma locale changes the result.
-            float oldConfigVersion = float.Parse(oldCfg.GetVersion().Substring(1));
-            float newConfigVersion = float.Parse(newCfg.GetVersion().Substring(1));
+            // for example "V5.5" gives 5.5, with a decimal point whatever the current culture.
+            float oldConfigVersion = float.Parse(oldCfg.GetVersion().Substring(1), System.Globalization.CultureInfo.InvariantCulture);
+            float newConfigVersion = float.Parse(newCfg.GetVersion().Substring(1), System.Globalization.CultureInfo.InvariantCulture);
 
             byte[] bytes;
             String val;
@@ -240,9 +239,6 @@ namespace QUANOFEN
                             }
 
                             // Occurrences the old item also had keep their stored bits.
-                            // Array.Resize keeps the leading bytes, and because values are
-                            // big-endian this shifts the value when the byte count changes. Going
-                            // from 1 to 2 bytes turns 0x05 into 0x0500.
                             if (i < oldItem.Occurances)
                             {
                                 // copy the existing value and resize it to the new part size
@@ -260,7 +256,19 @@ namespace QUANOFEN
                                     bytes = newCfg.GetValueFromName(item.Key, part.Key, part.Value.DefaultValue);
                                 }
 
+                                // Array.Resize pads or cuts at the end, where a little-endian value
+                                // has its high-order bytes. A big-endian value is reversed around
+                                // it, so that going from 1 to 2 bytes keeps 0x05 as 0x0005.
+                                bool bigEndian = oldCfg.IsBigEndian(part.Key) || newCfg.IsBigEndian(part.Key);
+                                if (bigEndian)
+                                {
+                                    Array.Reverse(bytes);
+                                }
                                 System.Array.Resize<byte>(ref bytes, (newPart.Size + 7) / 8);
+                                if (bigEndian)
+                                {
+                                    Array.Reverse(bytes);
+                                }
                             }
                             else
                             {
@@ -312,15 +320,16 @@ namespace QUANOFEN
                 String city = oldCfg.GetNameFromValue(TIME_CLOCK, CITY, bytes);
 
                 String[] newVal = convertLocation(true, country, state, city);
-                // Only the first missing level is reported and defaulted. When the country is
-                // missing, the state and city names stay empty when they are passed to
-                // GetValueFromName.
+                // Only the first missing level is reported. It and every level below it take the
+                // new config's default.
                 if (newVal[0].Length == 0)
                 {
                     MessageBox.Show("Couldn't find '" + country + "' while converting database, using the default location");
 
                     Part p = newCfg.GetPart(TIME_CLOCK, COUNTRY);
                     newVal[0] = p.DefaultValue;
+                    newVal[1] = newCfg.GetPart(TIME_CLOCK, STATE).DefaultValue;
+                    newVal[2] = newCfg.GetPart(TIME_CLOCK, CITY).DefaultValue;
                 }
                 else if (newVal[0].Length > 0 && newVal[1].Length == 0)
                 {
@@ -328,6 +337,7 @@ namespace QUANOFEN
 
                     Part p = newCfg.GetPart(TIME_CLOCK, STATE);
                     newVal[1] = p.DefaultValue;
+                    newVal[2] = newCfg.GetPart(TIME_CLOCK, CITY).DefaultValue;
                 }
                 else if (newVal[0].Length > 0 && newVal[2].Length == 0)
                 {
@@ -371,6 +381,8 @@ namespace QUANOFEN
 
                     Part p = newCfg.GetPart(TIME_CLOCK, COUNTRY);
                     newVal[0] = p.DefaultValue;
+                    newVal[1] = newCfg.GetPart(TIME_CLOCK, STATE).DefaultValue;
+                    newVal[2] = newCfg.GetPart(TIME_CLOCK, CITY).DefaultValue;
                 }
                 else if (newVal[0].Length > 0 && newVal[1].Length == 0)
                 {
@@ -378,6 +390,7 @@ namespace QUANOFEN
 
                     Part p = newCfg.GetPart(TIME_CLOCK, STATE);
                     newVal[1] = p.DefaultValue;
+                    newVal[2] = newCfg.GetPart(TIME_CLOCK, CITY).DefaultValue;
                 }
                 else if (newVal[0].Length > 0 && newVal[2].Length == 0)
                 {

@@ -1,5 +1,8 @@
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
+using System.Linq;
+using System.Windows.Forms;
 using Xunit;
 
 namespace QUANOFEN.Tests
@@ -30,6 +33,15 @@ namespace QUANOFEN.Tests
         internal static string Location(Database db, Config cfg)
         {
             return Read(db, cfg, "TimeClockLocation", "Country", 0) + "/" + Read(db, cfg, "TimeClockLocation", "State", 0) + "/" + Read(db, cfg, "TimeClockLocation", "City", 0);
+        }
+
+        /// <summary>Runs the action, closing each message box it shows as a user clicking OK would.</summary>
+        static void ClosingMessageBoxes(System.Action action)
+        {
+            Timer timer = new Timer { Interval = 200 };
+            timer.Tick += delegate { foreach (Form box in Application.OpenForms.Cast<Form>().ToList()) box.Close(); };
+            timer.Start();
+            try { action(); } finally { timer.Dispose(); }
         }
 
         [Fact]
@@ -123,7 +135,9 @@ namespace QUANOFEN.Tests
             db.UpdatePart("BackLight", "Level", 0, new byte[] { 42 });
             db.UpdatePart("TimeClockLocation", "Latitude", 0, new byte[] { 141 });
 
-            db.ConvertDatabase(v540, v550);
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try { db.ConvertDatabase(v540, v550); } finally { CultureInfo.CurrentCulture = culture; }
             Assert.Equal("UK/London/London", Location(db, v550));
             Assert.Equal("42", Read(db, v550, "BackLight", "Level", 0));
             Assert.Equal("141", Read(db, v550, "TimeClockLocation", "Latitude", 0));
@@ -132,6 +146,19 @@ namespace QUANOFEN.Tests
             db.ConvertDatabase(v550, v540);
             Assert.Equal("USA/PENNSYLVANIA/PHILADELPHIA", Location(db, v540));
             Assert.Equal("42", Read(db, v540, "BackLight", "Level", 0));
+
+            string file = Path.GetTempFileName();
+            File.WriteAllText(file, File.ReadAllText(Path.Combine(Application.StartupPath, "Config.xml")).Replace("\"Longitude\" offset=\"64\" size=\"8\"", "\"Longitude\" offset=\"64\" size=\"16\""));
+            Config wide = new Config();
+            Assert.True(wide.LoadXML(file) && wide.SetConfiguration("V5.50", "Standard"));
+            SetLocation(db, v540, "ENGLAND", "NEW YORK", "BUFFALO");
+            db.UpdatePart("TimeClockLocation", "Longitude", 0, new byte[] { 141 });
+            ClosingMessageBoxes(delegate { db.ConvertDatabase(v540, wide); });
+            Assert.Equal("UK/New York/Buffalo", Location(db, wide));
+            Assert.Equal("141", Read(db, wide, "TimeClockLocation", "Longitude", 0));
+            ClosingMessageBoxes(delegate { db.ConvertDatabase(wide, v540); });
+            Assert.Equal("141", Read(db, v540, "TimeClockLocation", "Longitude", 0));
+            File.Delete(file);
         }
 
         [Fact]
