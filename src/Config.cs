@@ -180,8 +180,8 @@ namespace QUANOFEN
 
             Item newItem;
             Part newPart;
-            string itemName, baseAddr, byteSize, occurances, separation;
-            string partName, type, partOffset, partSize;
+            string itemName, baseAddr;
+            string partName, type;
             string rangeMin, rangeMax, defValue;
             int address, size, occurance, partSeparation, offset;
 
@@ -219,17 +219,14 @@ namespace QUANOFEN
                 // A base address of "NA" marks the item as not uploadable. It then gets address 0
                 // and separation 0 instead of being parsed.
                 if (baseAddr.CompareTo("NA") != 0)
-                    address = int.Parse(node.Attributes["BaseAddress"].Value);
+                    address = int.Parse(baseAddr);
                 else
                 {
                     address = 0;
                     uploadable = false;
                 }
-                byteSize = node.Attributes["ByteSize"].Value;
                 size = int.Parse(node.Attributes["ByteSize"].Value);
-                occurances = node.Attributes["Occurances"].Value;
                 occurance = int.Parse(node.Attributes["Occurances"].Value);
-                separation = node.Attributes["Separation"].Value;
                 // The separation is chosen by the base address, not by the separation attribute,
                 // so an "NA" item never parses its separation.
                 if (baseAddr.CompareTo("NA") != 0)
@@ -250,9 +247,7 @@ namespace QUANOFEN
                     }
 
                     partName = child.Attributes["name"].Value;
-                    partOffset = child.Attributes["offset"].Value;
                     offset = int.Parse(child.Attributes["offset"].Value);
-                    partSize = child.Attributes["size"].Value;
                     // This reuses the item-size variable; the item was already built with its own
                     // size.
                     size = int.Parse(child.Attributes["size"].Value);
@@ -377,6 +372,9 @@ namespace QUANOFEN
 
         /// <summary>
         /// From 5.50 and up, the location, time zone and position fields hold their bytes big endian.
+        /// The check reads single characters at positions 1 and 3 of the selected version string,
+        /// so it needs a version of at least four characters. A shorter one throws
+        /// IndexOutOfRangeException.
         /// </summary>
         public bool IsBigEndian(string partName)
         {
@@ -546,21 +544,15 @@ namespace QUANOFEN
             {
                 Byte[] buffer = new Byte[4];
                 int intValue;
-				
-				// The check reads single characters at positions 1 and 3 of the selected version
-				// string, so it needs a version of at least four characters. A shorter one throws
-				// IndexOutOfRangeException here and in GetValueFromName.
-				if (((cfgVersion[1] == '5') && (cfgVersion[3] >= '5')) || (cfgVersion[1] > '5')) //From 5.50 and up, these fields are big endian
-				{
-					if ((partName == "Country") || (partName == "State") || (partName == "City") || (partName == "TimeZone") || (partName == "Latitude") || (partName == "Longitude"))
-					{
-						// This reverses the caller's array in place, so the caller's bytes come
-						// back in the opposite order. The reversed bytes are then copied into the
-						// low end of a little-endian buffer.
-						Array.Reverse(data);
-					}
-				}
-				
+
+                if (IsBigEndian(partName))
+                {
+                    // This reverses the caller's array in place, so the caller's bytes come back
+                    // in the opposite order. The reversed bytes are then copied into the low end
+                    // of a little-endian buffer.
+                    Array.Reverse(data);
+                }
+
                 // CopyTo needs data to be no longer than 4 bytes, or it throws. Shorter data
                 // leaves the upper buffer bytes at zero, so the value is zero-extended and not
                 // sign-extended.
@@ -577,7 +569,7 @@ namespace QUANOFEN
                     intValue = BitConverter.ToInt32(buffer, 0);
                 }
 
-                if (items[itemName].Parts[partName].Values.Count > 0)
+                if (part.Values.Count > 0)
                 {
                     if (part.Values.ContainsKey(intValue) == true)
                     {
@@ -588,15 +580,15 @@ namespace QUANOFEN
                         // A raw number with no listed name falls back to the name of the smallest
                         // listed key. For keys 0, 1 and 5 with raw 3, the result is the name for
                         // key 0.
-                        int tmp = int.MaxValue;
+                        int smallestKey = int.MaxValue;
                         foreach (int key in part.Values.Keys)
                         {
-                            if (key < tmp)
+                            if (key < smallestKey)
                             {
-                                tmp = key;
+                                smallestKey = key;
                             }
                         }
-                        value = part.Values[tmp].Name;
+                        value = part.Values[smallestKey].Name;
                     }
                 }
                 else
@@ -629,45 +621,42 @@ namespace QUANOFEN
             }
             else if (part.Type == "int")
             {
-                int stringValue;
+                int intValue;
                 if (part.Values.Count > 0)
                 {
                     // A name not in the list encodes as raw 0. When two values share a name, the
                     // first one in dictionary order wins.
-                    stringValue = 0;
+                    intValue = 0;
                     foreach (KeyValuePair<int, Value> pair in part.Values)
                     {
                         if (pair.Value.Name == value)
                         {
-                            stringValue = pair.Key;
+                            intValue = pair.Key;
                             break;
                         }
                     }
                 }
                 else
                 {
-                    if (int.TryParse(value, out stringValue) == false)
+                    if (int.TryParse(value, out intValue) == false)
                     {
                         Log.WriteToLog("Config", "Error: Value string formatted incorrectly: " + itemName + ", " + partName + ": " + value);
                         // Unparsable text is logged and encoded as 0.
-                        stringValue = 0;
+                        intValue = 0;
                     }
                 }
 
-                intConv = BitConverter.GetBytes(stringValue);
+                intConv = BitConverter.GetBytes(intValue);
                 // BitConverter gives little-endian bytes, so the resize keeps the low-order bytes
                 // and drops the high ones. For example, 300 in an 8-bit field becomes 44.
                 Array.Resize(ref intConv, ((part.Size + 7) / 8));
-				
-				if (((cfgVersion[1] == '5') && (cfgVersion[3] >= '5')) || (cfgVersion[1] > '5')) //From 5.50 and up, these fields are big endian
-				{
-					if ((partName == "Country") || (partName == "State") || (partName == "City") || (partName == "TimeZone") || (partName == "Latitude") || (partName == "Longitude"))
-					{
-						// Reversal happens after the resize, so the big-endian result holds only
-						// the field's own bytes.
-						Array.Reverse(intConv);
-					}
-				}
+
+                if (IsBigEndian(partName))
+                {
+                    // Reversal happens after the resize, so the big-endian result holds only the
+                    // field's own bytes.
+                    Array.Reverse(intConv);
+                }
             }
 
             return intConv;
