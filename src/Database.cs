@@ -94,7 +94,7 @@ namespace QUANOFEN
                     // at least (Size + 7) / 8 bytes, or the read throws. Neither occ nor data
                     // length is checked here, so a bad occ throws IndexOutOfRange.
                     dataByteIndex = ((byte)(psudeoPos - i - 1) / 8);
-                    dataShiftPos = ((byte)(i % 8));
+                    dataShiftPos = i % 8;
                     value = ((data[dataByteIndex] >> dataShiftPos) & 0x01);
                     // The bit is cleared first and then set, so that a 0 can overwrite an earlier
                     // 1. Bits outside the field stay as they are.
@@ -134,7 +134,7 @@ namespace QUANOFEN
                     offset = (p.Size + p.Offset - i - 1) / 8;
                     shift = (p.Size + p.Offset - i - 1) % 8;
                     dataByteIndex = (psudeoPos - i - 1) / 8;
-                    dataShiftPos = ((byte)(i % 8));
+                    dataShiftPos = i % 8;
 
                     temp = ((bytes[occ, offset] >> (7 - shift)) & 0x1);
 
@@ -215,7 +215,6 @@ namespace QUANOFEN
             float newConfigVersion = float.Parse(newCfg.GetVersion().Substring(1), System.Globalization.CultureInfo.InvariantCulture);
 
             byte[] bytes;
-            String val;
 
             foreach (KeyValuePair<String, Item> item in items)
             {
@@ -233,7 +232,7 @@ namespace QUANOFEN
 
                             // The location parts are skipped here because the version block below
                             // always writes them, whether remapping or copying.
-                            if (item.Key == "TimeClockLocation" && (part.Key == "Country" || part.Key == "State" || part.Key == "City"))
+                            if (item.Key == TIME_CLOCK && (part.Key == COUNTRY || part.Key == STATE || part.Key == CITY))
                             {
                                 continue;
                             }
@@ -264,7 +263,7 @@ namespace QUANOFEN
                                 {
                                     Array.Reverse(bytes);
                                 }
-                                System.Array.Resize<byte>(ref bytes, (newPart.Size + 7) / 8);
+                                Array.Resize(ref bytes, (newPart.Size + 7) / 8);
                                 if (bigEndian)
                                 {
                                     Array.Reverse(bytes);
@@ -348,15 +347,12 @@ namespace QUANOFEN
                 }
 
                 // update entries
-                bytes = new byte[2];
                 bytes = newCfg.GetValueFromName(TIME_CLOCK, COUNTRY, newVal[0]);
                 newEntries[TIME_CLOCK].UpdatePartValue(COUNTRY, 0, bytes);
 
-                bytes = new byte[2];
                 bytes = newCfg.GetValueFromName(TIME_CLOCK, STATE, newVal[1]);
                 newEntries[TIME_CLOCK].UpdatePartValue(STATE, 0, bytes);
 
-                bytes = new byte[2];
                 bytes = newCfg.GetValueFromName(TIME_CLOCK, CITY, newVal[2]);
                 newEntries[TIME_CLOCK].UpdatePartValue(CITY, 0, bytes);
             }
@@ -401,15 +397,12 @@ namespace QUANOFEN
                 }
 
                 // update entries
-                bytes = new byte[1];
                 bytes = newCfg.GetValueFromName(TIME_CLOCK, COUNTRY, newVal[0]);
                 newEntries[TIME_CLOCK].UpdatePartValue(COUNTRY, 0, bytes);
 
-                bytes = new byte[1];
                 bytes = newCfg.GetValueFromName(TIME_CLOCK, STATE, newVal[1]);
                 newEntries[TIME_CLOCK].UpdatePartValue(STATE, 0, bytes);
 
-                bytes = new byte[1];
                 bytes = newCfg.GetValueFromName(TIME_CLOCK, CITY, newVal[2]);
                 newEntries[TIME_CLOCK].UpdatePartValue(CITY, 0, bytes);
             }
@@ -495,23 +488,23 @@ namespace QUANOFEN
             }
 
             String xPath;
-            XmlNode xNode;
-            XmlNode yNode;
+            XmlNode countryNode;
+            XmlNode stateNode;
 
             // Check that this value exists
             xPath = @"/countries/country[@CountryName='" + s[0] + "']";
-            xNode = xDoc.SelectSingleNode(xPath);
+            countryNode = xDoc.SelectSingleNode(xPath);
 
             // Country was found first
-            if (xNode != null)
+            if (countryNode != null)
             {
                 xPath = @"/countries/country[@CountryName='" + s[0] + "']/state[@StateName='" + s[1] + "']";
-                yNode = xDoc.SelectSingleNode(xPath);
+                stateNode = xDoc.SelectSingleNode(xPath);
 
-                if (yNode != null)
+                if (stateNode != null)
                 {
                     // Check city
-                    foreach (XmlNode n in yNode.ChildNodes)
+                    foreach (XmlNode n in stateNode.ChildNodes)
                     {
                         // A city matches when either name is a prefix of the other, so shortened
                         // names still match. The first such child wins, and an empty city name
@@ -531,7 +524,7 @@ namespace QUANOFEN
                     // Country found but state not: the state is recovered by searching for an
                     // exact city match under any state. Comment nodes are skipped because they
                     // have no attributes.
-                    foreach (XmlNode n in xNode.ChildNodes)
+                    foreach (XmlNode n in countryNode.ChildNodes)
                     {
                         if (n.NodeType == XmlNodeType.Comment)
                         {
