@@ -87,17 +87,13 @@ namespace QUANOFEN
         /// <returns>Success if things went all right, otherwise one of the device's error codes.</returns>
         public DeviceResult ReadItemOccurance(Item item, int occurance, ref byte[] data)
         {
-            DeviceResult retVal = DeviceResult.Success;
-
             // Occurrences are laid out Separation bytes apart, starting at Address. For example,
             // Address 100, Separation 8 and occurrence 3 read from address 124. Only Size bytes
             // are read at each one, so Separation may be larger than Size.
             int addr = item.Address + (occurance * item.Separation);
             // The data array must already hold at least item.Size bytes, because the DLL writes
             // into it directly.
-            retVal = (DeviceResult)USB_DLL_ReadFromEEPROM(addr, item.Size, data);
-
-            return retVal;
+            return (DeviceResult)USB_DLL_ReadFromEEPROM(addr, item.Size, data);
         }
 
         /// <summary>
@@ -176,9 +172,7 @@ namespace QUANOFEN
         /// <returns>Success if things went all right, otherwise one of the device's error codes.</returns>
         public DeviceResult ResetDevice()
         {
-            DeviceResult retVal = DeviceResult.Success;
-            retVal = (DeviceResult)USB_DLL_SoftRestart();
-            return retVal;
+            return (DeviceResult)USB_DLL_SoftRestart();
         }        
 
         /// <summary>
