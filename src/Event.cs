@@ -57,12 +57,12 @@ namespace QUANOFEN
         {
             // Comparing with a non-Event throws InvalidCastException.
             Event event2 = (Event)obj;
-            Dictionary<string, int> order1 = new Dictionary<string, int>();
-            order1.Add("Time of Day", 0);
-            order1.Add("Before Sunrise", 1);
-            order1.Add("After Sunrise", 2);
-            order1.Add("Before Sunset", 3);
-            order1.Add("After Sunset", 4);
+            Dictionary<string, int> typeOrder = new Dictionary<string, int>();
+            typeOrder.Add("Time of Day", 0);
+            typeOrder.Add("Before Sunrise", 1);
+            typeOrder.Add("After Sunrise", 2);
+            typeOrder.Add("Before Sunset", 3);
+            typeOrder.Add("After Sunset", 4);
 
             int mul = 1;
             // Enabled events always sort ahead of disabled ones. Two disabled events compare as
@@ -72,8 +72,8 @@ namespace QUANOFEN
             if (!enabled && !event2.enabled) return 0;
             // A type outside these five keys throws KeyNotFoundException. Within the enabled
             // group, events sort by type first, in the order listed above.
-            if (order1[type] < order1[event2.type]) return -1;
-            if (order1[type] > order1[event2.type]) return 1;
+            if (typeOrder[type] < typeOrder[event2.type]) return -1;
+            if (typeOrder[type] > typeOrder[event2.type]) return 1;
             // For "Before" types the time is an offset, so a larger offset fires earlier.
             // Reversing the sign lists SR -1:30 ahead of SR -0:45.
             if (type.Contains("Before")) mul = -1;

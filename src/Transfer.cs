@@ -105,12 +105,12 @@ namespace QUANOFEN
                     {
                         // A fresh buffer is used for each occurrence so that a short read cannot
                         // leave bytes from the previous occurrence behind.
-                        byte[] oneByte = new byte[i.Value.Size];
+                        byte[] oneOccurance = new byte[i.Value.Size];
 
                         // The first failed occurrence stops the whole read. Items already passed
                         // to UpdateEntry stay in the database, but readCallback is never called
                         // and the dialog stays open.
-                        if (dev.ReadItemOccurance(i.Value, j, ref oneByte) != DeviceResult.Success)
+                        if (dev.ReadItemOccurance(i.Value, j, ref oneOccurance) != DeviceResult.Success)
                         {
                             MessageBox.Show("Error reading from device. Could not read " + i.Key + "(" + j.ToString() + ")");
                             Log.WriteToLog(this.GetType().ToString(), "Error: Could not read " + i.Key + "(" + j.ToString() + ")" + Environment.NewLine);
@@ -121,7 +121,7 @@ namespace QUANOFEN
                         //Copy the data to our temp buffer
                         for (int k = 0; k < i.Value.Size; k++)
                         {
-                            data[j, k] = oneByte[k];
+                            data[j, k] = oneOccurance[k];
                         }
 
                         //Update the progress bar with the number of bytes we just read
@@ -216,14 +216,14 @@ namespace QUANOFEN
                     for (int j = 0; j < i.Value.Occurances; j++)
                     {
                         //Copy the data to our temp buffer
-                        byte[] oneByte = new byte[i.Value.Size];
+                        byte[] oneOccurance = new byte[i.Value.Size];
                         for (int k = 0; k < i.Value.Size; k++)
                         {
-                            oneByte[k] = data[j, k];                            
+                            oneOccurance[k] = data[j, k];                            
                         }
 
                         //Write the data we just copied to the device
-                        if(dev.WriteItemOccurance(i.Value, j, oneByte, oneAtATime) != DeviceResult.Success)
+                        if(dev.WriteItemOccurance(i.Value, j, oneOccurance, oneAtATime) != DeviceResult.Success)
                         {
                             MessageBox.Show("Error Writing to device. Could not write " + i.Key + "(" + j.ToString() + ")");
                             Log.WriteToLog(this.GetType().ToString(), "Error: Could not write " + i.Key + "(" + j.ToString() + ")" + Environment.NewLine);
